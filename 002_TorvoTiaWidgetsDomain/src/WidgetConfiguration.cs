@@ -100,10 +100,10 @@ public enum WidgetFilterConnector
 
 public enum ConnectionTestStage
 {
-    Server,
+    OpenConnection,
     Authentication,
-    Database,
-    Metadata,
+    OpenDatabase,
+    TorvoTiaDatabaseValidation,
     Completed
 }
 

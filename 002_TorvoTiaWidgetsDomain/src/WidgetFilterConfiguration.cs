@@ -4,17 +4,17 @@ public sealed record WidgetFilterConfiguration
 {
     public required int AttributeId { get; init; }
 
-    public WidgetFilterOperator Operator { get; init; } = WidgetFilterOperator.Equal;
+    public WidgetFilterOperator Operator { get; init; } = WidgetFilterOperator.Equals;
 
     public string? Value { get; init; }
 
     public string? ValueTo { get; init; }
 
     /// <summary>
-    /// Defaults to Static; the relative-period and external-parameter fields sit beside Value for
+    /// Defaults to Literal; the relative-period and external-parameter fields sit beside Value for
     /// the other sources.
     /// </summary>
-    public WidgetFilterValueSource ValueSource { get; init; } = WidgetFilterValueSource.Static;
+    public WidgetFilterValueSource ValueSource { get; init; } = WidgetFilterValueSource.Literal;
 
     public WidgetRelativePeriod RelativePeriod { get; init; } = WidgetRelativePeriod.None;
 

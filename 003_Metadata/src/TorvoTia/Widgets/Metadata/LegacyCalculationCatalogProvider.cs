@@ -145,11 +145,20 @@ WHERE [object_id] = OBJECT_ID(@FunctionName)
         var dedicatedSql = DecodeLegacyText(total.LegacySql);
         if (!string.IsNullOrWhiteSpace(dedicatedSql)) return dedicatedSql;
 
-        var match = Regex.Match(total.Settings, AlgorithmSettingPattern);
         // When Settings has no Algorithm key, the whole Settings text is shown as the algorithm.
+        return ReadSettingsAlgorithm(total.Settings) ?? total.Settings.Trim();
+    }
+
+    /// <summary>
+    /// Reads the Algorithm (or Algoritm) entry of legacy key=value Settings as plain text; null
+    /// when there is no such key. Calculated attributes keep their algorithm in the same form.
+    /// </summary>
+    internal static string? ReadSettingsAlgorithm(string settings)
+    {
+        var match = Regex.Match(settings, AlgorithmSettingPattern);
         if (!match.Success)
         {
-            return total.Settings.Trim();
+            return null;
         }
 
         var encodedAlgorithm = match.Groups["value"].Value.Trim();
@@ -160,7 +169,7 @@ WHERE [object_id] = OBJECT_ID(@FunctionName)
             var bytes = Convert.FromHexString(encodedAlgorithm);
             // The hex value is read as UTF-16 only when Settings also contains IsUnicode=1.
             // Otherwise the bytes go through the same UTF-16/UTF-8/CP 1251 detection.
-            var unicode = Regex.IsMatch(total.Settings, UnicodeSettingsPattern);
+            var unicode = Regex.IsMatch(settings, UnicodeSettingsPattern);
             return unicode
                 ? Encoding.Unicode.GetString(bytes).TrimEnd('\0').Trim()
                 : DecodeLegacyText(bytes);

@@ -226,11 +226,12 @@ public sealed class LegacyRsqlCompiler
 
         try
         {
-            // A result type of 3 always compiles to a row count, whatever the algorithm text is.
-            // The entry is still pushed on the calculation stack first, so the finally block stays
-            // balanced.
+            // A result type of 3 always compiles to a row count, whatever the algorithm text is,
+            // and a row count is an aggregate. The entry is still pushed on the calculation stack
+            // first, so the finally block stays balanced.
             if (attribute.Calculated.ResultType == 3)
             {
+                state.HasCalculatedAggregate = true;
                 return "COUNT_BIG(*)";
             }
 
@@ -463,3 +464,22 @@ public sealed record LegacyRsqlCompileResult(
     bool HasAggregate,
     IReadOnlyList<LegacyRsqlJoin> Joins,
     bool HasBackJoin);
+
+/// <summary>
+/// Thrown with a Russian message for every RSQL compile error.
+/// </summary>
+public sealed class LegacyRsqlCompilationException(string message) : Exception(message);
+
+/// <summary>
+/// One join of a compiled algorithm; TableSql has the same form as the root's "[dbo].[Class{id}] t0".
+/// </summary>
+public sealed record LegacyRsqlJoin(string Alias, int ClassId, string OnSql, bool IsBackJoin)
+{
+    public string TableSql => $"[dbo].[Class{ClassId}] {Alias}";
+}
+
+public sealed record LegacyRsqlDerivedQuery(
+    string ResultAlias,
+    int AttributeId,
+    string Sql,
+    LegacyRsqlCompileResult Compiled);
