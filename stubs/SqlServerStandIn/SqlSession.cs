@@ -162,11 +162,13 @@ internal sealed class SqlSession : IDisposable
     {
         for (var index = 1; index <= raw.sqlite3_bind_parameter_count(statement); index++)
         {
-            var value = parameter(raw.sqlite3_bind_parameter_name(statement, index).utf8_to_string());
+            // ?NNN leaves the numbers it skips without a name.
+            if (raw.sqlite3_bind_parameter_name(statement, index).utf8_to_string() is not { } name) continue;
+            var value = parameter(name);
             _ = value switch
             {
                 null => raw.sqlite3_bind_null(statement, index),
-                long number => raw.sqlite3_bind_int64(statement, index, number),
+                long or int => raw.sqlite3_bind_int64(statement, index, Convert.ToInt64(value)),
                 double number => raw.sqlite3_bind_double(statement, index, number),
                 byte[] bytes => raw.sqlite3_bind_blob(statement, index, bytes),
                 _ => raw.sqlite3_bind_text(statement, index, Convert.ToString(value, CultureInfo.InvariantCulture))

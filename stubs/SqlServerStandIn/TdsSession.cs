@@ -162,9 +162,9 @@ internal sealed class TdsSession(Socket socket, StandInServer server)
             session!.Execute(text, new(StringComparer.OrdinalIgnoreCase), outcome => Write(writer, outcome, Done));
             return writer.Done(Done, 0, 0, 0);
         }
-        catch (SqlError error)
+        catch (Exception exception)
         {
-            return writer.Error(error).Done(Done, DoneError, 0, 0);
+            return writer.Error(SqlError.From(exception)).Done(Done, DoneError, 0, 0);
         }
     }
 
@@ -184,9 +184,9 @@ internal sealed class TdsSession(Socket socket, StandInServer server)
             session!.Execute(parameters[0].Value as string ?? "", variables, outcome => Write(writer, outcome, DoneInProc));
             return writer.ReturnStatus(0).Done(DoneProc, 0, 0, 0);
         }
-        catch (SqlError error)
+        catch (Exception exception)
         {
-            return writer.Error(error).Done(DoneProc, DoneError, 0, 0);
+            return writer.Error(SqlError.From(exception)).Done(DoneProc, DoneError, 0, 0);
         }
     }
 

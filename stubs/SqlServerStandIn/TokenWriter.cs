@@ -174,4 +174,9 @@ internal sealed class SqlError(int number, byte @class, string message) : Except
     public int Number { get; } = number;
 
     public byte Class { get; } = @class;
+
+    /// <summary>
+    /// Any other failure of a request is reported as error 102, and the connection stays usable.
+    /// </summary>
+    public static SqlError From(Exception exception) => exception as SqlError ?? new SqlError(102, 16, exception.Message);
 }
