@@ -29,11 +29,11 @@ internal sealed class TdsSession(Socket socket, StandInServer server)
                         await SendAsync(PreloginReply(), cancellationToken);
                         break;
                     case Login7:
-                        var (reply, accepted) = Login(payload);
+                        var (reply, requestedSize) = Login(payload);
                         await SendAsync(reply, cancellationToken);
-                        if (!accepted) return;
+                        if (requestedSize is not { } size) return;
                         // The new size is used only after the reply that announces it.
-                        packetSize = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(8)), 512, 32767);
+                        packetSize = size;
                         break;
                     case SqlBatch when session is not null:
                         await SendAsync(Batch(payload), cancellationToken);
@@ -119,7 +119,10 @@ internal sealed class TdsSession(Socket socket, StandInServer server)
         return new TokenWriter().Bytes(options).Bytes(values);
     }
 
-    private (TokenWriter Reply, bool Accepted) Login(byte[] payload)
+    /// <summary>
+    /// Gives the reply and, when the login is accepted, the packet size that the client asked for.
+    /// </summary>
+    private (TokenWriter Reply, int? PacketSize) Login(byte[] payload)
     {
         string Field(int at, bool password = false)
         {
@@ -144,12 +147,12 @@ internal sealed class TdsSession(Socket socket, StandInServer server)
         }
         catch (SqlError error)
         {
-            return (writer.Error(error).Done(Done, DoneError, 0, 0), false);
+            return (writer.Error(error).Done(Done, DoneError, 0, 0), null);
         }
 
         var requested = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(8)), 512, 32767);
         writer.EnvChange(1, session.Database, "master").Collation().LoginAck().EnvChange(4, requested.ToString(), "4096").Done(Done, 0, 0, 0);
-        return (writer, true);
+        return (writer, requested);
     }
 
     private TokenWriter Batch(byte[] payload)
