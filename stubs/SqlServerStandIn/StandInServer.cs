@@ -25,7 +25,7 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>
     /// One memdb database per name, shared by every connection of this process with normal locking.
     /// </summary>
-    internal string ConnectionString => $"Data Source=file:/{Database}?vfs=memdb;Pooling=False";
+    internal string ConnectionString => ConnectionStringFor(Database);
 
     /// <summary>
     /// Loads the SQLite script into the database named <paramref name="database"/> and listens on
@@ -33,7 +33,7 @@ public sealed class StandInServer : IAsyncDisposable
     /// </summary>
     public static StandInServer Start(string database, string script, int port = 0)
     {
-        var keepAlive = new SqliteConnection($"Data Source=file:/{database}?vfs=memdb;Pooling=False");
+        var keepAlive = new SqliteConnection(ConnectionStringFor(database));
         keepAlive.Open();
         using (var command = keepAlive.CreateCommand())
         {
@@ -47,6 +47,8 @@ public sealed class StandInServer : IAsyncDisposable
         _ = server.AcceptAsync();
         return server;
     }
+
+    private static string ConnectionStringFor(string database) => $"Data Source=file:/{database}?vfs=memdb;Pooling=False";
 
     private async Task AcceptAsync()
     {
