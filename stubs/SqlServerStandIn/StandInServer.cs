@@ -24,6 +24,7 @@ public sealed class StandInServer : IAsyncDisposable
 
     /// <summary>
     /// One memdb database per name, shared by every connection of this process with normal locking.
+    /// It keeps text as UTF-16LE, so CAST(text AS blob) gives the bytes SQL Server gives for nvarchar.
     /// </summary>
     internal string ConnectionString => ConnectionStringFor(Database);
 
@@ -37,7 +38,7 @@ public sealed class StandInServer : IAsyncDisposable
         keepAlive.Open();
         using (var command = keepAlive.CreateCommand())
         {
-            command.CommandText = "CREATE TABLE IF NOT EXISTS StandIn_Functions(Name TEXT PRIMARY KEY COLLATE NOCASE, Definition TEXT NOT NULL);\n" + script;
+            command.CommandText = "PRAGMA encoding = 'UTF-16le';\nCREATE TABLE IF NOT EXISTS StandIn_Functions(Name TEXT PRIMARY KEY COLLATE NOCASE, Definition TEXT NOT NULL);\n" + script;
             command.ExecuteNonQuery();
         }
 

@@ -89,17 +89,20 @@ public sealed class MetadataDatabaseTests
         var provider = new LegacyCalculationCatalogProvider(factory);
         var totals = await provider.LoadTotalsAsync(server.Input());
 
-        Assert.Equal(["Сумма заказов", "Число строк"], totals.Select(total => total.Name));
+        Assert.Equal(["Сумма заказов", "Число строк", "Штук в заказах"], totals.Select(total => total.Name));
         Assert.Equal("СУММ(\"Сумма\")", provider.GetLegacyTotalAlgorithm(totals[0]));
         Assert.Equal("ЧИСЛО(\"Количество\")", provider.GetLegacyTotalAlgorithm(totals[1]));
+        Assert.Equal("СУММ(\"Количество\")", provider.GetLegacyTotalAlgorithm(totals[2]));
 
         await provider.SaveLegacyTotalAlgorithmAsync(server.Input(), totals[0], "МАКС(\"Сумма\")");
         await provider.SaveLegacyTotalAlgorithmAsync(server.Input(), totals[1], "ЧИСЛО(\"Заказ\")");
+        await provider.SaveLegacyTotalAlgorithmAsync(server.Input(), totals[2], "СРЗНАЧ(\"Количество\")");
         var saved = await provider.LoadTotalsAsync(server.Input());
 
         Assert.Equal("МАКС(\"Сумма\")", provider.GetLegacyTotalAlgorithm(saved[0]));
         Assert.Matches("^Period=Month;Algorithm=[0-9A-F]+;IsUnicode=1$", saved[0].Settings);
         Assert.Equal("ЧИСЛО(\"Заказ\")", provider.GetLegacyTotalAlgorithm(saved[1]));
+        Assert.Equal("СРЗНАЧ(\"Количество\")", provider.GetLegacyTotalAlgorithm(saved[2]));
         await Assert.ThrowsAsync<InvalidOperationException>(() => provider.SaveLegacyTotalAlgorithmAsync(server.Input(), totals[0] with { Id = 999 }, "1"));
     }
 

@@ -49,5 +49,6 @@ CREATE TABLE _STFunctions(FunctionsID int PRIMARY KEY, FunctionsName nvarchar(20
 INSERT INTO _STFunctions VALUES
     (1, 'Сумма заказов', 'Period=Month;Algorithm=210423041C041C0428002200210443043C043C04300422002900;IsUnicode=1', NULL),
     (2, 'Число строк', '', X'D7C8D1CBCE2822CAEEEBE8F7E5F1F2E2EE2229'),
-    (3, '  ', '', NULL);
+    (3, '  ', '', NULL),
+    (4, 'Штук в заказах', 'Period=Week;Algorithm=210423041C041C04280022001A043E043B043804470435044104420432043E0422002900', NULL);
 INSERT INTO StandIn_Functions VALUES ('F_Double', 'CREATE FUNCTION dbo.F_Double(@x int) RETURNS int AS BEGIN RETURN @x * 2; END');

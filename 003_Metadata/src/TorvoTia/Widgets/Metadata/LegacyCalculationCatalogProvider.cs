@@ -187,13 +187,13 @@ WHERE [object_id] = OBJECT_ID(@FunctionName)
     {
         // Write back to whichever store the reader preferred, in the same order: Algoritm first,
         // then FunctionsSQL, then Settings.
-        if (total.LegacyAlgorithm is { Length: > 0 })
+        if (!string.IsNullOrWhiteSpace(DecodeLegacyText(total.LegacyAlgorithm)))
         {
             await SaveLegacyTotalTextColumnAsync(input, total.Id, "Algoritm", algorithm, cancellationToken);
             return;
         }
 
-        if (total.LegacySql is { Length: > 0 })
+        if (!string.IsNullOrWhiteSpace(DecodeLegacyText(total.LegacySql)))
         {
             await SaveLegacyTotalTextColumnAsync(input, total.Id, "FunctionsSQL", algorithm, cancellationToken);
             return;
@@ -257,10 +257,11 @@ WHERE [object_id] = OBJECT_ID(@FunctionName)
         // Sample at most 16 UTF-16 code units. A single trailing odd byte is ignored, so 1 byte
         // gives sample 0 and is treated as single-byte text.
         var sample = Math.Min(bytes.Length / 2, 16);
-        var zeroHighBytes = sample == 0 ? 0 : Enumerable.Range(0, sample).Count(index => bytes[index * 2 + 1] == 0);
-        // Treat the bytes as UTF-16 when all sampled high bytes, or all but one, are zero. For
-        // example, with 16 units, 15 zero high bytes is enough. A single unit needs its one high
-        // byte to be zero.
+        var zeroHighBytes = sample == 0 ? 0 : Enumerable.Range(0, sample).Count(index => bytes[index * 2 + 1] is 0 or 4);
+        // Treat the bytes as UTF-16 when all sampled high bytes, or all but one, are zero (Latin)
+        // or 4 (Cyrillic, U+0400..U+04FF); single-byte text never holds those bytes. For example,
+        // with 16 units, 15 such high bytes is enough. A single unit needs its one high byte to be
+        // one of them.
         var looksLikeUnicode = sample > 0 && zeroHighBytes >= Math.Max(1, sample - 1);
 
         return (looksLikeUnicode
