@@ -1,24 +1,24 @@
 using Microsoft.Data.SqlClient; using TorvoTia.Widgets.Connection; using TorvoTia.Widgets.Domain; using System.Text; namespace TorvoTia.Widgets.Metadata;
 public sealed class SqlUserExecutionContextResolver:IUserExecutionContextResolver
 {
- private readonly SqlServerConnectionStringFactory cn;
- public SqlUserExecutionContextResolver(SqlServerConnectionStringFactory connectionStringFactory)=>cn=connectionStringFactory;
+ private readonly SqlServerConnectionStringFactory _connectionStringFactory;
+ public SqlUserExecutionContextResolver(SqlServerConnectionStringFactory connectionStringFactory)=>_connectionStringFactory=connectionStringFactory;
  public async Task<UserExecutionContext> ResolveAsync(ConnectionInput input,BusinessObjectCatalog catalog,CancellationToken cancellationToken=default)
  {
   // Mapping is resolved before the connection opens, so a catalog without employee, department or
   // position classes throws InvalidOperationException without touching the server.
-  var m=OrganizationStructureMapping.Create(catalog); await using var connection=new SqlConnection(cn.Create(input));
+  var mapping=OrganizationStructureMapping.Create(catalog); await using var connection=new SqlConnection(_connectionStringFactory.Create(input));
   // ORIGINAL_LOGIN() is the login that opened the session, even under impersonation, and the
   // generated SQL matches _STUsers.Name against the same function.
-  await connection.OpenAsync(cancellationToken); var login=await ReadOriginalLoginAsync(connection,cancellationToken); var sqlLogin=login;
-  await using var command=new SqlCommand(BuildSql(m),connection){CommandTimeout=30}; await using var reader=await command.ExecuteReaderAsync(cancellationToken);
+  await connection.OpenAsync(cancellationToken); var login=await ReadOriginalLoginAsync(connection,cancellationToken);
+  await using var command=new SqlCommand(BuildSql(mapping),connection){CommandTimeout=30}; await using var reader=await command.ExecuteReaderAsync(cancellationToken);
   var employees=new HashSet<int>();var departments=new HashSet<int>();var companies=new HashSet<int>();var subordinates=new HashSet<int>();
   // Rows with a null Id are skipped. Kinds other than the four known labels are dropped. Sets
   // remove duplicates because the UNION ALL branches can overlap across runs.
   while(await reader.ReadAsync(cancellationToken)){if(reader.IsDBNull(1))continue;int id=Convert.ToInt32(reader.GetValue(1));switch(reader.GetString(0)){case "Employee":employees.Add(id);break;case "Department":departments.Add(id);break;case "Company":companies.Add(id);break;case "Subordinate":subordinates.Add(id);break;}}
   // Ids are sorted ascending so the same data always gives the same arrays whatever order the
   // server returns rows in.
-  return new UserExecutionContext{SqlLogin=sqlLogin,EmployeeIds=employees.Order().ToArray(),DepartmentIds=departments.Order().ToArray(),CompanyIds=companies.Order().ToArray(),SubordinateEmployeeIds=subordinates.Order().ToArray(),EvaluatedAtUtc=DateTime.UtcNow};
+  return new UserExecutionContext{SqlLogin=login,EmployeeIds=employees.Order().ToArray(),DepartmentIds=departments.Order().ToArray(),CompanyIds=companies.Order().ToArray(),SubordinateEmployeeIds=subordinates.Order().ToArray(),EvaluatedAtUtc=DateTime.UtcNow};
  }
  private static async Task<string> ReadOriginalLoginAsync(SqlConnection connection,CancellationToken cancellationToken){await using var command=new SqlCommand("SELECT CONVERT(nvarchar(256), ORIGINAL_LOGIN());",connection);return Convert.ToString(await command.ExecuteScalarAsync(cancellationToken))??string.Empty;}
  private static string BuildSql(OrganizationStructureMapping map)
@@ -56,10 +56,10 @@ public sealed class SqlUserExecutionContextResolver:IUserExecutionContextResolve
  private static string Quote(string identifier)=>"["+identifier.Replace("]","]]",StringComparison.Ordinal)+"]";
  private sealed record OrganizationStructureMapping(BusinessAttributeDefinition PositionEmployee,BusinessAttributeDefinition PositionDepartment,BusinessAttributeDefinition DepartmentManager,BusinessAttributeDefinition? DepartmentCompany,BusinessAttributeDefinition? CompanyManager)
  {
-  public static OrganizationStructureMapping Create(BusinessObjectCatalog c){
+  public static OrganizationStructureMapping Create(BusinessObjectCatalog catalog){
    // Company is optional, and the two company references are then null. Employee, department and
    // position classes are required.
-   var employee=FindClass(c,"сотрудник","employee");var department=FindClass(c,"подраздел","department","division");var company=TryFindClass(c,"фирм","компан","company","organization","organisation");var position=FindClass(c,"должност","position","post");
+   var employee=FindClass(catalog,"сотрудник","employee");var department=FindClass(catalog,"подраздел","department","division");var company=TryFindClass(catalog,"фирм","компан","company","organization","organisation");var position=FindClass(catalog,"должност","position","post");
    return new OrganizationStructureMapping(
     FindReference(position,employee,"сотрудник","employee","работник"),
     FindReference(position,department,"подраздел","department","division"),
