@@ -27,7 +27,7 @@ public sealed class SqlServerConnectionStringFactory
             DataSource = dataSource,
             InitialCatalog = input.DatabaseName.Trim(),
             IntegratedSecurity = input.AuthenticationMode == SqlAuthenticationMode.Windows,
-            Encrypt = (SqlConnectionEncryptOption)input.Encrypt,
+            Encrypt = input.Encrypt,
             TrustServerCertificate = input.TrustServerCertificate,
             ConnectTimeout = input.ConnectTimeoutSeconds,
             ApplicationName = "TorvoTia Widgets",

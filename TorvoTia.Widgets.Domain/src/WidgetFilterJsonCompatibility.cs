@@ -105,7 +105,7 @@ public static class WidgetFilterJsonCompatibility
             Operator = operation,
             ValueSource = WidgetFilterValueSource.RelativePeriod,
             RelativePeriod = period,
-            RelativeOffset = Math.Clamp(filter.RelativeOffset, -5, 5),
+            RelativeOffset = Math.Clamp(filter.RelativeOffset, WidgetRelativePeriodOffset.Minimum, WidgetRelativePeriodOffset.Maximum),
             ExternalParameterName = null,
             Connector = connector
         };
